@@ -31,6 +31,9 @@ namespace SmartSymbol
         {
             try
             {
+                // startup.log lives in its own folder under LocalAppData, which nothing else
+                // creates; every log write below needs it.
+                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SmartSymbol"));
                 InitializeComponent();
             }
             catch (Exception ex)

@@ -49,7 +49,7 @@ namespace SmartSymbol
             RefreshFromSystem();
         }
 
-        private void RefreshFromSystem()
+        private async void RefreshFromSystem()
         {
             // Before RootBorder has loaded, the named controls are not ready to set; the Loaded
             // handler repeats the refresh once they are.
@@ -60,6 +60,8 @@ namespace SmartSymbol
             VolumeText.Text = $"{volume}%";
             MuteButton.IsChecked = muted;
             _updating = false;
+            // The track lookup never throws; it gives null when nothing plays.
+            TrackText.Text = await Services.MediaSessionService.GetCurrentTrackAsync() ?? string.Empty;
         }
 
         private void VolumeSlider_ValueChanged(object sender, Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
