@@ -49,7 +49,7 @@ public static class KeyboardHookService
 
     private static nint HookProc(int nCode, nint wParam, nint lParam)
     {
-        if (nCode >= 0 && Marshal.ReadInt32(lParam) == NativeMethods.VK_CAPITAL)
+        if (nCode >= 0 && Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam).vkCode == NativeMethods.VK_CAPITAL)
         {
             int msg = (int)wParam;
             bool down = msg == NativeMethods.WM_KEYDOWN || msg == NativeMethods.WM_SYSKEYDOWN;
